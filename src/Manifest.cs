@@ -2,8 +2,8 @@
  * Models the server file list. FromJson builds it, and each FileEntry holds a relative path, the
  * unpacked size, the CRC32 text and the compressed size. PathUtil.Normalize puts paths into one
  * form so manifest entries and local files can be compared. UpdateService compares each entry's
- * Crc with a local checksum, sums CompressedSize for the download total and uses the normalized
- * paths to find stray files.
+ * Crc with a local checksum, sums CompressedSize (or Size where csize is absent) for the download
+ * total and uses the normalized paths to find stray files.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;

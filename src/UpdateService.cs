@@ -103,9 +103,10 @@ public sealed class UpdateService
         }
 
         // 3) Скачивание требуемых файлов
-        long totalBytes = Math.Max(1, downloadList.Sum(e => e.CompressedSize));
-        // Progress is counted in compressed bytes. totalBytes is at least 1, so the division in
-        // ReportProgress never divides by zero when entries have no csize.
+        long totalBytes = Math.Max(1, downloadList.Sum(e => e.CompressedSize > 0 ? e.CompressedSize : e.Size));
+        // Progress is counted in compressed bytes; an entry without csize is estimated by its
+        // unpacked size. totalBytes is at least 1, so the division in ReportProgress never divides
+        // by zero.
         long downloaded = 0L;
         var sw = Stopwatch.StartNew();
         var reportLock = new object();
@@ -117,11 +118,12 @@ public sealed class UpdateService
             long done = Interlocked.Read(ref downloaded);
             // Elapsed time has a floor of 1 ms so the speed is defined on the first report.
             // Example: totalBytes 1000 and done 500 give a Fraction of 0.05 + 0.5 * 0.95 = 0.525.
+            // The share is capped at 1, as the compressed bytes can outgrow an unpacked-size estimate.
             double elapsed = Math.Max(0.001, sw.Elapsed.TotalSeconds);
             progress.Report(new UpdateProgress
             {
                 Status = status,
-                Fraction = 0.05 + (double)done / totalBytes * 0.95,
+                Fraction = 0.05 + Math.Min(1.0, (double)done / totalBytes) * 0.95,
                 BytesPerSecond = done / elapsed,
                 DownloadedBytes = done,
                 TotalBytes = totalBytes,

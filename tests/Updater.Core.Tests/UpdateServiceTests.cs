@@ -1,8 +1,10 @@
 /*
  * End-to-end tests of UpdateService and Downloader against the mirror stand-in on 127.0.0.1.
  */
+using System.IO.Hashing;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Updater.Core.Stubs;
 
 namespace Updater.Core.Tests;
@@ -75,6 +77,22 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task ProgressWithoutCompressedSizesStaysWithinOne()
+    {
+        var served = Directory.CreateDirectory(Path.Combine(_root, "served")).FullName;
+        File.WriteAllText(Path.Combine(served, "a.txt"), "right");
+        using var mirror = Mirror(served);
+        // Манифест без необязательного csize; сам файл берётся со следующего зеркала.
+        var crc = Crc32.HashToUInt32("right"u8).ToString("x8");
+        using var manifestOnly = ManifestOnly($$"""{"files":[{"path":"a.txt","size":5,"crc":"{{crc}}"}]}""");
+
+        var reports = await Run(new LauncherConfig { BaseUrls = [manifestOnly.Prefixes.Single(), mirror.Url] },
+            Path.Combine(_root, "client"));
+        Assert.All(reports, r => Assert.InRange(r.Fraction, 0, 1));
+        Assert.Equal(5, reports.Last().TotalBytes);
+    }
+
+    [Fact]
     public async Task ConfigWithoutMirrorGivesClearError()
     {
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
@@ -110,6 +128,26 @@ public sealed class UpdateServiceTests : IDisposable
         var reports = new Reports();
         await new UpdateService(config, client).RunAsync(reports, CancellationToken.None, pause);
         return reports;
+    }
+
+    /// <summary>Зеркало, которое отдаёт только данный manifest.json, а на всё остальное — 404.</summary>
+    private static HttpListener ManifestOnly(string json)
+    {
+        var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{FreePort()}/" } };
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await listener.GetContextAsync();
+                using var response = context.Response;
+                if (context.Request.Url!.AbsolutePath == "/manifest.json")
+                    response.OutputStream.Write(Encoding.UTF8.GetBytes(json));
+                else
+                    response.StatusCode = 404;
+            }
+        });
+        return listener;
     }
 
     private static MirrorServer Mirror(string folder) => new(folder, FreePort());
