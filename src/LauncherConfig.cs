@@ -112,7 +112,7 @@ public sealed class LauncherConfig
         {
             // Blank or null entries are skipped one by one instead of failing the whole list.
             if (string.IsNullOrWhiteSpace(value)) return;
-            var v = value!.Trim();
+            var v = value.Trim();
             // Only absolute http or https addresses are kept; a relative path or any other scheme
             // is dropped.
             if (!Uri.TryCreate(v, UriKind.Absolute, out var uri)
